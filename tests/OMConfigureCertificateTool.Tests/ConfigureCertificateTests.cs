@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Win32;
-using OMConfigureCertificateTool;
 using Xunit;
 
 namespace OMConfigureCertificateTool.Tests
@@ -129,11 +128,11 @@ namespace OMConfigureCertificateTool.Tests
             Assert.Empty(TakeToolCertificates(StoreName.My));
         }
 
-        string RunTool(string antivirusKeys, params string[] args)
+        void RunTool(string antivirusKeys, params string[] args)
         {
             string appConfig = File.ReadAllText(Path.Combine(RepoRoot, "src", "App.config"));
             File.WriteAllText(ToolPath + ".config", appConfig.Replace("<Antivirus>", "<Antivirus>" + antivirusKeys));
-            return Run("mono", "\"" + ToolPath + "\" " + string.Join(" ", args));
+            Run("mono", "\"" + ToolPath + "\" " + string.Join(" ", args));
         }
 
         string Run(string fileName, string arguments)
