@@ -22,7 +22,7 @@ namespace OMConfigureCertificateTool
         }
 
         /// <summary>
-        /// Returns null when no row matches. A DBNull result would fail the cast to byte[].
+        /// Returns null when no row matches or the row holds no binary.
         /// </summary>
         public static byte[] GetOMCertPfxBytes()
         {
@@ -40,7 +40,7 @@ namespace OMConfigureCertificateTool
                 SqlHelperGeneric.ExecuteScalar(new ParameterizedQuery(sqlQuery,
                     parameters.ToArray()));
 
-            if (result != null)
+            if (result != null && result != DBNull.Value)
             {
                 pfxBytes = (byte[])result;
             }
@@ -49,11 +49,12 @@ namespace OMConfigureCertificateTool
         }
 
         /// <summary>
-        /// Always inserts and never updates, so callers must call this only when no row exists yet.
-        /// Configure avoids a second insert by checking ReConfigSSL.
+        /// Replaces any row already stored. Configure skips the save on a repair that reuses the
+        /// stored certificate by checking ReConfigSSL.
         /// </summary>
         public static void SaveOMCert(string thumbprint, byte[] pfxBytes)
         {
+            DeleteOMCertPfxFile();
             InsertOMCertPfxFile(thumbprint, pfxBytes);
         }
 

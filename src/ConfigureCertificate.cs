@@ -107,6 +107,8 @@ namespace OMConfigureCertificateTool
                             return false;
                         }
                         SetupLog.Info("Created a self-signed certificate file.");
+                        // A new certificate is saved even on a repair run, in place of the stale row.
+                        ReConfigSSL = false;
                     }
 
                     // The PFX goes to disk because the X509Certificate2 constructor used for the
@@ -495,6 +497,7 @@ namespace OMConfigureCertificateTool
             {
                 found = true;
             }
+            process.Dispose();
 
             return found;
         }
@@ -558,6 +561,7 @@ namespace OMConfigureCertificateTool
                 succeed = false;
                 SetupLog.Fatal(string.Format("Process {0}{1}ExitCode = {2}", exePath, Environment.NewLine, process.ExitCode));
             }
+            process.Dispose();
 
             return succeed;
         }

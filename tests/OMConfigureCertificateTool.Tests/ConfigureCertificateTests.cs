@@ -82,6 +82,14 @@ namespace OMConfigureCertificateTool.Tests
             Assert.Equal(new[] { thumbprint }, StoredThumbprints());
             Assert.Contains("sslcert 0.0.0.0:7206 " + thumbprint + " " + appid, NetshTable());
             Assert.NotNull(FindCertificate(StoreName.My, thumbprint));
+
+            // A stored thumbprint without its certificate: the new certificate replaces the row.
+            Run("sqlite3", "MWData.sdf \"UPDATE [Cert] SET [CertBinary] = NULL\"");
+            RunTool("");
+            string newThumbprint = StoredThumbprints().Single();
+            Assert.NotEqual(thumbprint, newThumbprint);
+            Assert.Contains("sslcert 0.0.0.0:7206 " + newThumbprint + " " + appid, NetshTable());
+            Assert.Equal("1", Run("sqlite3", "MWData.sdf \"SELECT COUNT(*) FROM [Cert] WHERE [CertBinary] IS NOT NULL\"").Trim());
         }
 
         [Fact]
