@@ -91,9 +91,9 @@ namespace OMConfigureCertificateTool
                     {
                         // This is a repair run. The stored PFX is reused so the thumbprint does
                         // not change, and ReConfigSSL stops it being inserted into the database a
-                        // second time.
+                        // second time. Without a stored PFX a new one is made and saved.
                         PfxBytes = CertificateDataProvider.GetOMCertPfxBytes();
-                        ReConfigSSL = true;
+                        ReConfigSSL = PfxBytes != null;
                     }
 
                     // PfxBytes is still null here on a first install, and also when a thumbprint
@@ -107,8 +107,6 @@ namespace OMConfigureCertificateTool
                             return false;
                         }
                         SetupLog.Info("Created a self-signed certificate file.");
-                        // A new certificate is saved even on a repair run, in place of the stale row.
-                        ReConfigSSL = false;
                     }
 
                     // The PFX goes to disk because the X509Certificate2 constructor used for the
