@@ -248,21 +248,21 @@ namespace OMConfigureCertificateTool
         {
             // Reserve all URLs that the AV service may listen to
             // Clean the URL that that AV service wone't use, otherwise the MW Service may be broken
-            string AddUrl = "netsh.exe";
+            string exePath = "netsh.exe";
             string cmd = "";
 
-            DeleteUrlacl(AddUrl, port); ;
+            DeleteUrlacl(exePath, port);
 
             if (port != defaultPort)
             {
-                DeleteUrlacl(AddUrl, defaultPort); ;
+                DeleteUrlacl(exePath, defaultPort);
             }
 
             if (!IsUninstall)
             {
                 cmd = string.Format("http add urlacl url={0}://+:{1}/ user=\"{2}\"",
                    schema, port, UserAccount.GetEveryoneAccountName());
-                LaunchConfigureProcess(AddUrl, cmd);
+                LaunchConfigureProcess(exePath, cmd);
             }
         }
 
@@ -325,26 +325,26 @@ namespace OMConfigureCertificateTool
             // stays the same between runs, so repeated installs bind with the same appid.
             string applicationGuid = Assembly.GetExecutingAssembly().GetType().GUID.ToString();
 
-            string AddCmd = "netsh.exe";
+            string exePath = "netsh.exe";
             string cmd = "";
 
             // Remove the certificate bound with the port first
             cmd = string.Format("http show sslcert ipport=0.0.0.0:{0}", port);
-            var sslcertExisted = PortConfigurationExists(AddCmd, cmd, string.Format("0.0.0.0:{0}", port));
+            var sslcertExisted = PortConfigurationExists(exePath, cmd, string.Format("0.0.0.0:{0}", port));
             if (sslcertExisted)
             {
                 cmd = string.Format("http delete sslcert ipport=0.0.0.0:{0}", port);
-                LaunchConfigureProcess(AddCmd, cmd);
+                LaunchConfigureProcess(exePath, cmd);
             }
 
             if (port != defaultPort)
             {
                 cmd = string.Format("http show sslcert ipport=0.0.0.0:{0}", defaultPort);
-                var oldSslcertExisted = PortConfigurationExists(AddCmd, cmd, string.Format("0.0.0.0:{0}", defaultPort));
+                var oldSslcertExisted = PortConfigurationExists(exePath, cmd, string.Format("0.0.0.0:{0}", defaultPort));
                 if (oldSslcertExisted)
                 {
                     cmd = string.Format("http delete sslcert ipport=0.0.0.0:{0}", defaultPort);
-                    LaunchConfigureProcess(AddCmd, cmd);
+                    LaunchConfigureProcess(exePath, cmd);
                 }
             }
 
@@ -353,7 +353,7 @@ namespace OMConfigureCertificateTool
                 // Use the new certificate hash we generated
                 cmd = string.Format("http add sslcert ipport=0.0.0.0:{0} certhash={1} appid={{{2}}}",
                     port, Thumbprint, applicationGuid);
-                LaunchConfigureProcess(AddCmd, cmd);
+                LaunchConfigureProcess(exePath, cmd);
             }
         }
 
