@@ -17,7 +17,7 @@ namespace OMConfigureCertificateTool
         public List<AVConfig> AVConfigList { get; set; }
         public bool NeedToHandleCert { get; set; }
 
-        private string DefalutSchema = "https";
+        private string DefaultSchema = "https";
         public AVConfigProvider()
         {
             AVConfigList = new List<AVConfig>();
@@ -41,11 +41,11 @@ namespace OMConfigureCertificateTool
             // A null, empty or whitespace-only schema falls back to https, which turns SSL on.
             if (policyServiceConfig.Schema == null || string.IsNullOrEmpty(policyServiceConfig.Schema.Trim()))
             {   // fallback to default schema
-                policyServiceConfig.Schema = DefalutSchema;
+                policyServiceConfig.Schema = DefaultSchema;
             }
             // The comparison ignores case, so "HTTPS" also enables SSL. Any other schema leaves
             // EnableSSL false and skips the certificate binding for this service.
-            if (policyServiceConfig.Schema.Equals(DefalutSchema, System.StringComparison.OrdinalIgnoreCase))
+            if (policyServiceConfig.Schema.Equals(DefaultSchema, System.StringComparison.OrdinalIgnoreCase))
             {
                 policyServiceConfig.EnableSSL = true;
                 NeedToHandleCert = true;
@@ -69,9 +69,9 @@ namespace OMConfigureCertificateTool
             reportServiceConfig.Schema = configurator.GetKey("MW/Antivirus", "AvReportServiceSchema");
             if (reportServiceConfig.Schema == null || string.IsNullOrEmpty(reportServiceConfig.Schema.Trim()))
             {   // fallback to default schema
-                reportServiceConfig.Schema = DefalutSchema;
+                reportServiceConfig.Schema = DefaultSchema;
             }
-            if (reportServiceConfig.Schema.Equals(DefalutSchema, System.StringComparison.OrdinalIgnoreCase))
+            if (reportServiceConfig.Schema.Equals(DefaultSchema, System.StringComparison.OrdinalIgnoreCase))
             {
                 reportServiceConfig.EnableSSL = true;
                 NeedToHandleCert = true;

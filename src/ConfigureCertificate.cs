@@ -457,12 +457,12 @@ namespace OMConfigureCertificateTool
             ps.RedirectStandardError = true;
             ps.WindowStyle = ProcessWindowStyle.Hidden;
             var process = new Process();
-            process.OutputDataReceived += (seder, e) =>
+            process.OutputDataReceived += (sender, e) =>
                                           {
                                               standardOutput.Append(Environment.NewLine);
                                               standardOutput.Append(e.Data);
                                           };
-            process.ErrorDataReceived += (seder, e) =>
+            process.ErrorDataReceived += (sender, e) =>
                                          {
                                              errorOutput.Append(Environment.NewLine);
                                              errorOutput.Append(e.Data);
@@ -518,12 +518,12 @@ namespace OMConfigureCertificateTool
             ps.RedirectStandardError = true;
             ps.WindowStyle = ProcessWindowStyle.Hidden;
             var process = new Process();
-            process.OutputDataReceived += (seder, e) =>
+            process.OutputDataReceived += (sender, e) =>
             {
                 standardOutput.Append(Environment.NewLine);
                 standardOutput.Append(e.Data);
             };
-            process.ErrorDataReceived += (seder, e) =>
+            process.ErrorDataReceived += (sender, e) =>
             {
                 errorOutput.Append(Environment.NewLine);
                 errorOutput.Append(e.Data);
