@@ -70,7 +70,7 @@ namespace OMConfigureCertificateTool
             {
                 // Determine if OM or OM Lite based on reg key "IsOML", not all machine has this key if it's OM, but all machines must have this key if it's OML,
                 // and if not, will throw exception. 
-                string isOMLFlag = LANRITOR.Common.Utils.ReadRegistryValue(Utils.RegistryRedirectionFor64bitMode("SOFTWARE\\Level Platforms\\Managed Workplace\\Onsite Manager\\Install"), "IsOML");
+                string isOMLFlag = Utils.ReadRegistryValue(Utils.RegistryRedirectionFor64bitMode("SOFTWARE\\Level Platforms\\Managed Workplace\\Onsite Manager\\Install"), "IsOML");
                 if (string.IsNullOrEmpty(isOMLFlag))
                 {
                     isOML = false;

@@ -208,9 +208,9 @@ namespace OMConfigureCertificateTool
                 providerType = "System.Data.SqlClient";
             }
 
-            LANRITOR.DataAccess.Sql.DefaultConnectionStringProvider cisp = new LANRITOR.DataAccess.Sql.DefaultConnectionStringProvider(dbConnectionString,
+            LANRITOR.DataAccess.Sql.DefaultConnectionStringProvider connectionStringProvider = new LANRITOR.DataAccess.Sql.DefaultConnectionStringProvider(dbConnectionString,
                 providerType);
-            LANRITOR.DataAccess.Sql.ConnectionStringProvider.CurrentProvider = cisp;
+            LANRITOR.DataAccess.Sql.ConnectionStringProvider.CurrentProvider = connectionStringProvider;
         }
 
         /// <summary>
